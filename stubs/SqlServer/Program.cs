@@ -24,6 +24,7 @@ class Session(Stream net)
     BinaryWriter w;
     NpgsqlConnection pg;
     int packetSize = 4096;
+    string bulkTable;
 
     public void Run()
     {
@@ -57,7 +58,23 @@ class Session(Stream net)
                 case 0x10: Login(r); break;
                 case 1:
                     message.Position = r.ReadUInt32();
-                    Batch(Encoding.Unicode.GetString(r.ReadBytes((int)(message.Length - message.Position))));
+                    var sql = Rewrite(Encoding.Unicode.GetString(r.ReadBytes((int)(message.Length - message.Position))));
+                    var bulk = Regex.Match(sql, @"^insert bulk (\S+?) ?\(|FMTONLY ON select \* from (.+?) SET FMTONLY OFF", RegexOptions.IgnoreCase);
+                    if (bulk.Groups[1].Success) bulkTable = bulk.Groups[1].Value;
+                    var table = bulk.Groups[2].Value;
+                    Batch(bulk.Groups[1].Success ? ";" : bulk.Groups[2].Success ? $"select 0; select * from {table} limit 0; select attnum, attname, null, null::text"
+                        + $" from pg_attribute where attrelid = '{table}'::regclass and attnum > 0 and not attisdropped order by attnum" : sql);
+                    break;
+                case 3: Rpc(r); break;
+                case 6: Done(0xFD, 0x20, 0); break; // attention, which SqlBulkCopy sends when done
+                case 7: BulkLoad(r); break;
+                case 14:
+                    message.Position = r.ReadUInt32();
+                    int request = r.ReadUInt16(); // 5 begin, 7 commit, 8 rollback
+                    new NpgsqlCommand(request == 5 ? "begin" : request == 7 ? "commit" : "rollback", pg).ExecuteNonQuery();
+                    if (request == 5) EnvChange(8, BitConverter.GetBytes(1L), []);
+                    else EnvChange((byte)(request + 2), [], BitConverter.GetBytes(1L));
+                    Done(0xFD, 0, 0);
                     break;
             }
         }
@@ -124,7 +141,7 @@ class Session(Stream net)
 
     void Batch(string sql, byte inProc = 0xFD, byte end = 0xFD)
     {
-        using var rd = new NpgsqlCommand(Rewrite(sql), pg).ExecuteReader();
+        using var rd = new NpgsqlCommand(sql, pg).ExecuteReader();
         do
         {
             if (rd.FieldCount > 0) Result(rd, inProc);
@@ -207,6 +224,65 @@ class Session(Stream net)
             }
         }
         Done(done, 0x11, rows.Count, 0xC1);
+    }
+
+    // A stored procedure's call: select * from name(param => value, ...), its rows as for a batch.
+    void Rpc(BinaryReader r)
+    {
+        r.BaseStream.Position = r.ReadUInt32();
+        var name = Encoding.Unicode.GetString(r.ReadBytes(r.ReadUInt16() * 2));
+        r.ReadUInt16();
+        var args = new List<string>();
+        while (r.BaseStream.Position < r.BaseStream.Length)
+        {
+            var param = Encoding.Unicode.GetString(r.ReadBytes(r.ReadByte() * 2)).TrimStart('@');
+            r.ReadByte();
+            args.Add(param + " => " + Value(r, TypeInfo(r)));
+        }
+        Batch($"select * from {name}({string.Join(", ", args)})", 0xFF, 0xFE);
+    }
+
+    // SqlBulkCopy's rows, after its "insert bulk" batch named the table.
+    void BulkLoad(BinaryReader r)
+    {
+        r.ReadByte();
+        var columns = new (byte, byte)[r.ReadUInt16()];
+        var names = new string[columns.Length];
+        for (int i = 0; i < columns.Length; i++)
+        {
+            r.ReadBytes(6);
+            columns[i] = TypeInfo(r);
+            names[i] = "\"" + Encoding.Unicode.GetString(r.ReadBytes(r.ReadByte() * 2)) + "\"";
+        }
+        var rows = new List<string>();
+        while (r.ReadByte() == 0xD1) rows.Add("(" + string.Join(", ", columns.Select(c => Value(r, c))) + ")");
+        Batch(rows.Count == 0 ? ";" : $"insert into {bulkTable} ({string.Join(", ", names)}) values {string.Join(", ", rows)}");
+    }
+
+    static (byte type, byte scale) TypeInfo(BinaryReader r)
+    {
+        var type = r.ReadByte();
+        var info = r.ReadBytes(type == 0xE7 ? 7 : type is 0x6A or 0x6C ? 3 : 1);
+        return (type, type is 0x6A or 0x6C ? info[2] : (byte)0);
+    }
+
+    // A value of the types that SqlClient sends, as a PostgreSQL literal.
+    static string Value(BinaryReader r, (byte type, byte scale) column)
+    {
+        int length = column.type == 0xE7 ? r.ReadUInt16() : r.ReadByte();
+        if (length == 0xFFFF || length == 0 && column.type != 0xE7) return "null";
+        var b = r.ReadBytes(length);
+        if (column.type is 0x6A or 0x6C) Array.Resize(ref b, 17);
+        var value = column.type switch
+        {
+            0x26 => (length switch { 1 => b[0], 2 => BitConverter.ToInt16(b), 4 => BitConverter.ToInt32(b), _ => BitConverter.ToInt64(b) }).ToString(Inv),
+            0x6A or 0x6C => new decimal(BitConverter.ToInt32(b, 1), BitConverter.ToInt32(b, 5), BitConverter.ToInt32(b, 9), b[0] == 0, column.scale).ToString(Inv),
+            0x6D => (length == 4 ? BitConverter.ToSingle(b) : BitConverter.ToDouble(b)).ToString("R", Inv),
+            0x68 => b[0] == 0 ? "false" : "true",
+            0x6F => new DateTime(1900, 1, 1).AddDays(BitConverter.ToInt32(b)).AddTicks(BitConverter.ToUInt32(b, 4) * 100000L / 3).ToString("yyyy-MM-dd HH:mm:ss.fff", Inv),
+            _ => Encoding.Unicode.GetString(b)
+        };
+        return "'" + value.Replace("'", "''") + "'";
     }
 
     static string Rewrite(string sql)

@@ -113,5 +113,51 @@ namespace P_DorreTra_Data.Tests
             lib.DropTable("lib_gone");
             Assert.Throws<SqlException>(() => lib.ExecuteDataTable("select * from lib_gone"));
         }
+
+        [Fact]
+        public void ProcedureReturnsRowsOfItsParameters()
+        {
+            lib.ExecuteQuery(@"create or replace function lib_series(upto int, label varchar) returns table (n int, tag text)
+                as $$ select g, label || g from generate_series(1, upto) g $$ language sql");
+
+            var ds = lib.ExecuteProc("lib_series", new[] { new SqlParameter("@upto", 2), new SqlParameter("@label", "no.") });
+
+            Assert.Equal(new object[] { 1, "no.1", 2, "no.2" }, ds.Tables[0].Rows.Cast<DataRow>().SelectMany(r => r.ItemArray));
+        }
+
+        [Fact]
+        public void TransactionKeepsRowsOnlyWhenCommitted()
+        {
+            lib.DropTable("lib_trn");
+            lib.ExecuteQuery("create table lib_trn (id int)");
+            lib.Connect();
+            foreach (bool commit in new[] { false, true })
+            {
+                SqlTransaction trn = lib.con.BeginTransaction();
+                Assert.True(lib.ExecuteQuery("insert into lib_trn values (1)", ref trn));
+                Assert.Equal(1, lib.RecordCount("select count(*) from lib_trn", ref trn));
+                if (commit) trn.Commit(); else trn.Rollback();
+                Assert.Equal(commit ? 1 : 0, lib.RecordCount("select count(*) from lib_trn"));
+            }
+        }
+
+        [Fact]
+        public void BulkInsertCopiesTheColumnsTheTableHas()
+        {
+            lib.DropTable("lib_bulk");
+            lib.ExecuteQuery("create table lib_bulk (id int, name varchar(20), price decimal(18,2))");
+            var dt = new DataTable();
+            dt.Columns.Add("id", typeof(int));
+            dt.Columns.Add("name", typeof(string));
+            dt.Columns.Add("price", typeof(decimal));
+            dt.Columns.Add("extra", typeof(string));
+            dt.Rows.Add(1, "tea", 2.5m, "x");
+            dt.Rows.Add(2, DBNull.Value, 3m, "y");
+
+            lib.SqlBulkInsert(dt, "lib_bulk", "select * from lib_bulk");
+
+            var rows = lib.ExecuteDataTable("select id, name, price from lib_bulk order by id").Rows.Cast<DataRow>();
+            Assert.Equal(new object[] { 1, "tea", 2.50m, 2, DBNull.Value, 3.00m }, rows.SelectMany(r => r.ItemArray));
+        }
     }
 }
