@@ -91,8 +91,8 @@ namespace ProjectInvXML
                     vt = dt.Rows[0]["Vtyp"].ToString();
                     amount = dt.Rows[0]["amount"].ToString();
                     mAcno = dt.Rows[0]["external_id"].ToString();
-                    xmlslt1 = xmlslt1 + "<type>" + dt.Rows[0]["type"].ToString() + "</type><customer><mobile>" + dt.Rows[0]["mobile"].ToString() + "</mobile><external_id>" + dt.Rows[0]["external_id"].ToString() + "</external_id><email>" +
-                        dt.Rows[0]["email"].ToString() + "</email><firstname>" + dt.Rows[0]["firstname"].ToString() + "</firstname></customer><number>" + dt.Rows[0]["number"].ToString() + "</number><amount>" + dt.Rows[0]["amount"].ToString() +
+                    xmlslt1 = xmlslt1 + "<type>" + dt.Rows[0]["type"].ToString() + "</type><customer><mobile>" + new XText(dt.Rows[0]["mobile"].ToString()) + "</mobile><external_id>" + dt.Rows[0]["external_id"].ToString() + "</external_id><email>" +
+                        new XText(dt.Rows[0]["email"].ToString()) + "</email><firstname>" + new XText(dt.Rows[0]["firstname"].ToString()) + "</firstname></customer><number>" + dt.Rows[0]["number"].ToString() + "</number><amount>" + dt.Rows[0]["amount"].ToString() +
                         "</amount><gross_amount>" + dt.Rows[0]["GAmt"].ToString() + "</gross_amount><discount>" + dt.Rows[0]["dis"].ToString() + "</discount><cashier_id> </cashier_id>";
                     dt.Dispose();
                     qrslt = string.Format(@"select ABS(s2.qty) as [qty],ROW_NUMBER() over (order by s2.itemc) as serial,isnull(i.Barcode,' ') as [sku]

@@ -41,7 +41,7 @@ namespace P_DorreTra_Data.Tests
         public void ExportWritesTheInvoiceAsXml()
         {
             foreach (var table in new[] { "Salepurchase1", "SalePurchase2", "Acm", "item" }) lib.ExecuteQuery("delete from " + table);
-            lib.ExecuteQuery(@"insert into Acm values (7, 1, 'Asha Rao', '9876543210', null, 'asha@example.com');
+            lib.ExecuteQuery(@"insert into Acm values (7, 1, 'Asha Rao & Sons', '9876543210', null, 'asha@example.com');
                 insert into item values (11, 'Tea 250g', '8901234567890'), (12, 'Sugar 1kg', null);
                 insert into Salepurchase1 values ('SB1', 'SB', 1001, '2024-01-05', 7, 1, 0, 240);
                 insert into SalePurchase2 values ('SB1', 1001, '2024-01-05', 11, 2, 1, 50, 10, 'B1'), ('SB1', 1001, '2024-01-05', 12, 3, 1, 50, 0, null)");
@@ -50,7 +50,7 @@ namespace P_DorreTra_Data.Tests
 
             Run(Server, Database, User, Password, "2024-01-05", "SB", "1001", "xml", "Out");
 
-            Assert.Equal(@"<?xml version=""1.0"" encoding=""UTF-8""?><root><transaction><type>regular</type><customer><mobile>9876543210</mobile><external_id>7</external_id><email>asha@example.com</email><firstname>Asha Rao</firstname></customer><number>1001</number><amount>240.00</amount><gross_amount>250.00</gross_amount><discount>10.00</discount><cashier_id> </cashier_id><line_items>
+            Assert.Equal(@"<?xml version=""1.0"" encoding=""UTF-8""?><root><transaction><type>regular</type><customer><mobile>9876543210</mobile><external_id>7</external_id><email>asha@example.com</email><firstname>Asha Rao &amp; Sons</firstname></customer><number>1001</number><amount>240.00</amount><gross_amount>250.00</gross_amount><discount>10.00</discount><cashier_id> </cashier_id><line_items>
   <line_item>
     <qty>2.000</qty>
     <serial>1</serial>
