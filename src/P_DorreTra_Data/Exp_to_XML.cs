@@ -26,7 +26,7 @@ namespace ProjectInvXML
             Sql.gDBaseName = args[1].ToString();
             Sql.gServerUserID = args[2].ToString();
             Sql.gServerUserPWD = args[3].ToString();
-            mvdt = DateTime.Parse(args[4].ToString()).ToString(dtFormat);
+            mvdt = args[4].ToString() == "" ? "" : DateTime.Parse(args[4].ToString()).ToString(dtFormat);
             mvtype = args[5].ToString();
             mvno = args[6].ToString();
             mFileType = args[7].ToString();

@@ -83,6 +83,7 @@ namespace P_DorreTra_Data.Tests
         {
             Assert.Contains("Database Server Name not specified.", Run("", Database, User, Password, "2024-01-05", "SB", "1001", "xml", "Refused"));
             Assert.Contains("Database connectivity not establish.Please check details.", Run(Server, Database, User, "wrong", "2024-01-05", "SB", "1001", "xml", "Refused"));
+            Assert.Contains("Invoice Details are Missing.", Run(Server, Database, User, Password, "", "SB", "1001", "xml", "Refused"));
             Assert.Empty(Directory.GetFiles(Path.Combine(dir, "InvFile", "Refused")));
         }
 
