@@ -144,7 +144,7 @@ namespace ProjectInvXML
             {
                 cmd.CommandTimeout = 200;
                 var getdt = cmd.ExecuteScalar();
-                dt = getdt == null ? "" : DateTime.Parse(getdt.ToString()).ToString("dd-MMM-yyyy");
+                dt = getdt == null || getdt == DBNull.Value ? "" : DateTime.Parse(getdt.ToString()).ToString("dd-MMM-yyyy");
 
             }
             return dt ?? "";
@@ -158,7 +158,7 @@ namespace ProjectInvXML
             using (var cmd = new System.Data.SqlClient.SqlCommand(strquery, con))
             {
                 cmd.CommandTimeout = 200;
-                dt = (string)cmd.ExecuteScalar();
+                dt = Convert.ToString(cmd.ExecuteScalar());
             }
             return dt ?? "";
         }

@@ -103,7 +103,10 @@ namespace P_DorreTra_Data.Tests
                 Assert.Equal("tea", reader.GetString(0));
             }
             Assert.Equal("tea", lib.ExecuteScalar("select name from lib_rows where id = 1"));
+            Assert.Equal("2", lib.ExecuteScalar("select id from lib_rows where id = 2"));
+            Assert.Equal("", lib.ExecuteScalar("select cast(null as varchar(5))"));
             Assert.Equal("10-Feb-2024", lib.GetDate("select made from lib_rows where id = 2"));
+            Assert.Equal("", lib.GetDate("select cast(null as date)"));
             Assert.Equal(2, lib.RecordCount("select count(*) from lib_rows"));
         }
 
