@@ -128,7 +128,7 @@ namespace ProjectInvXML
             foreach (System.Data.DataRow dr in dt.Rows)
             {
                 foreach (var i in list)
-                    dr[i] = dr[i] == null ? "" : dr[i].ToString();
+                    if (dt.Columns[i].DataType == typeof(string)) dr[i] = dr[i] == DBNull.Value ? "" : dr[i].ToString();
             }
 
             System.Data.DataTable newDataTable = dt;

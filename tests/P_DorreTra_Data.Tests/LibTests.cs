@@ -43,7 +43,9 @@ namespace P_DorreTra_Data.Tests
             var dt = new DataTable();
             dt.Columns.Add("qty", typeof(decimal));
             dt.Columns.Add("name", typeof(string));
-            dt.Rows.Add(2.5m, DBNull.Value);
+            dt.Columns.Add("made", typeof(DateTime));
+            var made = new DateTime(2024, 1, 5, 10, 0, 0, 250);
+            dt.Rows.Add(2.5m, DBNull.Value, made);
 
             var copy = lib.ConvertOfString(dt);
             Assert.All(copy.Columns.Cast<DataColumn>(), c => Assert.Equal(typeof(string), c.DataType));
@@ -51,6 +53,10 @@ namespace P_DorreTra_Data.Tests
             Assert.Equal(typeof(decimal), dt.Columns["qty"].DataType);
 
             Assert.Equal("", lib.ConvertNullToString(copy).Rows[0]["name"]);
+
+            dt.Rows.Add(DBNull.Value, DBNull.Value, DBNull.Value);
+            var rows = lib.ConvertNullToString(dt).Rows.Cast<DataRow>();
+            Assert.Equal(new object[] { 2.5m, "", made, DBNull.Value, "", DBNull.Value }, rows.SelectMany(r => r.ItemArray));
         }
 
         [Fact]
