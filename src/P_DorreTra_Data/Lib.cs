@@ -188,7 +188,7 @@ namespace ProjectInvXML
             {
                 int Start = strSource.IndexOf(strStart, 0) + strStart.Length;
                 int End = strSource.IndexOf(strEnd, Start);
-                return strSource.Substring(Start, End - Start);
+                return End < 0 ? "" : strSource.Substring(Start, End - Start);
             }
             else
             {
@@ -205,7 +205,7 @@ namespace ProjectInvXML
             {
                 int Start = strSource.IndexOf(strStart);
                 int End = strSource.IndexOf(strEnd, Start);
-                return strSource.Substring(Start, End - Start);
+                return End < 0 ? strSource.Substring(Start) : strSource.Substring(Start, End - Start);
             }
             else if (strSource.Contains(strStart))
             {

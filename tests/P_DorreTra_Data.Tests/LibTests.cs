@@ -79,8 +79,10 @@ namespace P_DorreTra_Data.Tests
         {
             Assert.Equal("b", "a[b]c".Mid("[", "]"));
             Assert.Equal("", "a[bc".Mid("[", "]"));
+            Assert.Equal("", "a]b[c".Mid("[", "]"));
             Assert.Equal("[b", "a[b]c".Between("[", "]"));
             Assert.Equal("[bc", "a[bc".Between("[", "]"));
+            Assert.Equal("[c", "a]b[c".Between("[", "]"));
             Assert.Equal("]c", "ab]c".Between("[", "]"));
             Assert.Equal("", "abc".Between("[", "]"));
         }
