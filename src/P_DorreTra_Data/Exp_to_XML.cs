@@ -17,20 +17,20 @@ namespace ProjectInvXML
             mDir = Application.StartupPath + "\\InvFile\\";
             if (!Directory.Exists(mDir)) Directory.CreateDirectory(mDir);
             lib = new Lib();
-            Program pp = new Program(args);
+            new Program(args);
         }
 
         public Program(string[] args)
         {
-            Sql.gServerName = args[0].ToString();
-            Sql.gDBaseName = args[1].ToString();
-            Sql.gServerUserID = args[2].ToString();
-            Sql.gServerUserPWD = args[3].ToString();
-            mvdt = args[4].ToString() == "" ? "" : DateTime.Parse(args[4].ToString()).ToString(dtFormat);
-            mvtype = args[5].ToString();
-            mvno = args[6].ToString();
-            mFileType = args[7].ToString();
-            mDir = mDir + args[8].ToString() + "\\";
+            Sql.gServerName = args[0];
+            Sql.gDBaseName = args[1];
+            Sql.gServerUserID = args[2];
+            Sql.gServerUserPWD = args[3];
+            mvdt = args[4] == "" ? "" : DateTime.Parse(args[4]).ToString(dtFormat);
+            mvtype = args[5];
+            mvno = args[6];
+            mFileType = args[7];
+            mDir = mDir + args[8] + "\\";
             if (!Directory.Exists(mDir)) Directory.CreateDirectory(mDir);
             if ((Sql.gServerName == "") || (Sql.gDBaseName == ""))
             {
@@ -63,7 +63,6 @@ namespace ProjectInvXML
         }
         private void InvToXML()
         {
-            string amount = "";
             string qrslt = "";
             string xmlslt = "";
             string xmlslt1 = @"<?xml version=""1.0"" encoding=""UTF-8""?><root><transaction>";
@@ -89,7 +88,6 @@ namespace ProjectInvXML
                 if (dt.Rows.Count > 0)
                 {
                     vt = dt.Rows[0]["Vtyp"].ToString();
-                    amount = dt.Rows[0]["amount"].ToString();
                     mAcno = dt.Rows[0]["external_id"].ToString();
                     xmlslt1 = xmlslt1 + "<type>" + dt.Rows[0]["type"].ToString() + "</type><customer><mobile>" + new XText(dt.Rows[0]["mobile"].ToString()) + "</mobile><external_id>" + dt.Rows[0]["external_id"].ToString() + "</external_id><email>" +
                         new XText(dt.Rows[0]["email"].ToString()) + "</email><firstname>" + new XText(dt.Rows[0]["firstname"].ToString()) + "</firstname></customer><number>" + dt.Rows[0]["number"].ToString() + "</number><amount>" + dt.Rows[0]["amount"].ToString() +
