@@ -11,7 +11,7 @@ namespace ProjectInvXML
         public int gInterval = 1;
         private const int BufferSize = 16384;
         public string mConnString = "";
-        public string mDir = AppDomain.CurrentDomain.BaseDirectory.ToString().Trim() + "\\ErrLog";
+        public string mDir = AppDomain.CurrentDomain.BaseDirectory.Trim() + "\\ErrLog";
         public string mStrResponse = "";
         public int mStatusCode = 400;
 
@@ -30,8 +30,8 @@ namespace ProjectInvXML
 
 
                 LogFile = new StreamWriter(mDir + "\\ErrLogFileEx.txt", true);
-                LogFile.WriteLine(stackTrace.GetFrame(1).GetMethod().Name.ToString()
-                    + " \n\t " + DateTime.Now + " : " + "\n\t" + ex.Message.ToString().Trim() +
+                LogFile.WriteLine(stackTrace.GetFrame(1).GetMethod().Name
+                    + " \n\t " + DateTime.Now + " : " + "\n\t" + ex.Message.Trim() +
                     Environment.NewLine + "\n-------------------------------------------------------------------------------\n");
                 LogFile.Flush();
                 LogFile.Close();
@@ -59,8 +59,8 @@ namespace ProjectInvXML
 
                 if (lFileName.Trim() == "") lFileName = "ErrLogFile.txt";
                 LogFile = new StreamWriter(mDir + "\\" + lFileName, true);
-                LogFile.WriteLine(stackTrace.GetFrame(1).GetMethod().Name.ToString()
-                    + " \n\t " + DateTime.Now + " : " + "\n\t" + message.ToString().Trim() +
+                LogFile.WriteLine(stackTrace.GetFrame(1).GetMethod().Name
+                    + " \n\t " + DateTime.Now + " : " + "\n\t" + message.Trim() +
                     Environment.NewLine + "\n--------------------------------------------------------------------------------\n");
                 LogFile.Flush();
                 LogFile.Close();
@@ -91,7 +91,7 @@ namespace ProjectInvXML
                     File.Delete(lFileName);
                 }
 
-                System.IO.File.WriteAllText(lFileName, stackTrace.GetFrame(1).GetMethod().Name.ToString() + " \n\t " + message);
+                System.IO.File.WriteAllText(lFileName, stackTrace.GetFrame(1).GetMethod().Name + " \n\t " + message);
             }
             catch
             {
@@ -131,8 +131,7 @@ namespace ProjectInvXML
                     if (dt.Columns[i].DataType == typeof(string)) dr[i] = dr[i] == DBNull.Value ? "" : dr[i].ToString();
             }
 
-            System.Data.DataTable newDataTable = dt;
-            return newDataTable;
+            return dt;
         }
 
         public void AlterDataType(string lTable, string oldType, string newType)
