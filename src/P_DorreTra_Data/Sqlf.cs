@@ -108,9 +108,7 @@ namespace ProjectInvXML
             using (var cmd = new System.Data.SqlClient.SqlCommand(strquery, con, lTrn))
             {
                 cmd.CommandTimeout = 200;
-                int icount = (int)cmd.ExecuteScalar();
-
-                icnt = (icount == 0 ? 0 : icount);
+                icnt = (int)cmd.ExecuteScalar();
             }
             return icnt;
         }
@@ -171,9 +169,7 @@ namespace ProjectInvXML
             using (var cmd = new System.Data.SqlClient.SqlCommand(strquery, con))
             {
                 cmd.CommandTimeout = 200;
-                int icount = (int)cmd.ExecuteScalar();
-
-                icnt = (icount == 0 ? 0 : icount);
+                icnt = (int)cmd.ExecuteScalar();
             }
             return icnt;
         }
