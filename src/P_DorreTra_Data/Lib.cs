@@ -123,12 +123,12 @@ namespace ProjectInvXML
 
         public System.Data.DataTable ConvertNullToString(System.Data.DataTable dt)
         {
-            var list = dt.Columns.Cast<System.Data.DataColumn>().Select(x => x.ColumnName).ToList();
+            var list = dt.Columns.Cast<System.Data.DataColumn>().Where(x => x.DataType == typeof(string)).Select(x => x.ColumnName).ToList();
 
             foreach (System.Data.DataRow dr in dt.Rows)
             {
                 foreach (var i in list)
-                    if (dt.Columns[i].DataType == typeof(string)) dr[i] = dr[i] == DBNull.Value ? "" : dr[i].ToString();
+                    dr[i] = dr[i] == DBNull.Value ? "" : dr[i].ToString();
             }
 
             return dt;
